@@ -97,10 +97,14 @@ namespace KFdRpcapServer
 		public int ProgramLogin(object[] pDataIN, out object[] pDataOUT, out string pStError)
 		{
 			object[] found = Query("SELECT codigo, nombre FROM usuarios WHERE codigo = ? AND clave = ?", pDataIN[0], pDataIN[1]);
-			pDataOUT = found.Length == 0 ? new object[0] : (object[])found[0];
-			pStError = found.Length == 0 ? "Usuario o clave incorrectos" : "";
 			if (found.Length == 0)
+			{
+				pDataOUT = new object[0];
+				pStError = "Usuario o clave incorrectos";
 				return 1;
+			}
+			pDataOUT = (object[])found[0];
+			pStError = "";
 			user = (string)pDataIN[0];
 			return 0;
 		}
