@@ -45,8 +45,8 @@ namespace KFdRpcapBD
 
 		/// <summary>
 		/// Rebuilds the channel from the stored address values and replays the last login.
-		/// ProgramLogin returns 0 on a communication or timeout failure, so only a result of 1
-		/// raises here, and a failed relogin lets the retry run on the new channel anyway.
+		/// ProgramLogin also returns 1 on a communication or timeout failure, so a failed relogin
+		/// raises here and the retry does not run.
 		/// </summary>
 		private void InicializaServer()
 		{
@@ -59,12 +59,13 @@ namespace KFdRpcapBD
 
 		/// <summary>
 		/// Keeps both values so InicializaServer can rebuild the same channel later. The old
-		/// channel is replaced without being closed.
+		/// channel is aborted before it is replaced.
 		/// </summary>
 		public void Set_Appserver(string valueA, string valueB)
 		{
 			this.g_valueA = valueA;
 			this.g_valueB = valueB;
+			(com as IClientChannel)?.Abort();
 			com = new ServiceWrapper<IKFdRpcapWCF>(valueA, valueB).Channel;
 		}
 
@@ -322,7 +323,7 @@ namespace KFdRpcapBD
 		}
 
 		/// <summary>
-		/// Returns the server's login code, or 0 with the exception text in p_txtError when the
+		/// Returns the server's login code, or 1 with the exception text in p_txtError when the
 		/// channel fails. Callers and InicializaServer treat 1 as failure.
 		/// </summary>
 		public int ProgramLogin(object p_data_in, 
@@ -345,17 +346,17 @@ namespace KFdRpcapBD
 			}
 			catch (CommunicationException x)
 			{
-				// On a transport failure this returns 0 instead of throwing, so a reconnect in
-				// InicializaServer is not stopped by a second failure here.
+				// On a transport failure this returns 1 (failure) instead of throwing, so
+				// InicializaServer reports it with the exception text.
 				p_data_out = 0;
 				p_txtError = x.Message;
-				return 0;
+				return 1;
 			}
 			catch (TimeoutException timeout)
 			{
 				p_data_out = 0;
 				p_txtError = timeout.Message;
-				return 0;
+				return 1;
 			}
             catch (Exception exception)
             {

@@ -53,6 +53,10 @@ namespace KFdRpcapBD.Tests
 			server.Start();
 			client.EjecutarSQL(new object[] { "SELECT ciudad FROM clientes WHERE id = ?", 2 }, out rows, out string error);
 			Assert.Equal(new object[] { new object[] { "Cali" } }, rows);
+			server.Stop();
+			Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "SELECT 1" }, out rows, out error));
+			Assert.Equal(1, client.ProgramLogin(new object[] { "ADMIN", "secreto" }, out rows, out error));
+			server.Start();
 		}
 
 		[Fact]
