@@ -15,7 +15,7 @@ namespace KFdRpcapBD
 		/// <summary>
 		/// Must be called before any other member, because it creates the channel they all use.
 		/// </summary>
-		void Set_Appserver(string valueA, string valueB);
+		void Set_Appserver(string host, string port);
 
 		/// <summary>
 		/// Returns 1 when login fails. The error text comes back in p_txtError.

@@ -30,8 +30,8 @@ namespace KFdRpcapBD
 		object g_data_in = null;
 		object g_data_out = null;
 		string g_Txterror = null;
-		string g_valueA;
-		string g_valueB;
+		string g_host;
+		string g_port;
 		/// <summary>
 		/// User-facing timeout text, put after the exception type name in several catch blocks in
 		/// place of the exception's own message.
@@ -50,7 +50,7 @@ namespace KFdRpcapBD
 		/// </summary>
 		private void InicializaServer()
 		{
-			Set_Appserver(this.g_valueA, this.g_valueB);
+			Set_Appserver(this.g_host, this.g_port);
 			if (this.ProgramLogin(this.g_data_in, out g_data_out, out g_Txterror) == 1)
 			{
 				throw new COMException(g_Txterror);
@@ -61,12 +61,12 @@ namespace KFdRpcapBD
 		/// Keeps both values so InicializaServer can rebuild the same channel later. The old
 		/// channel is aborted before it is replaced.
 		/// </summary>
-		public void Set_Appserver(string valueA, string valueB)
+		public void Set_Appserver(string host, string port)
 		{
-			this.g_valueA = valueA;
-			this.g_valueB = valueB;
+			this.g_host = host;
+			this.g_port = port;
 			(com as IClientChannel)?.Abort();
-			com = new ServiceWrapper<IKFdRpcapWCF>(valueA, valueB).Channel;
+			com = new ServiceWrapper<IKFdRpcapWCF>(host, port).Channel;
 		}
 
 		public object AS_ApplyUpdates(string ProviderName,
