@@ -29,7 +29,7 @@ namespace KFdRpcapBD
 		/// </summary>
 		object g_data_in = null;
 		object g_data_out = null;
-		string g_Txterror = null;
+		string g_txtError = null;
 		string g_host;
 		string g_port;
 		/// <summary>
@@ -51,9 +51,9 @@ namespace KFdRpcapBD
 		private void InicializaServer()
 		{
 			Set_Appserver(this.g_host, this.g_port);
-			if (this.ProgramLogin(this.g_data_in, out g_data_out, out g_Txterror) == 1)
+			if (this.ProgramLogin(this.g_data_in, out g_data_out, out g_txtError) == 1)
 			{
-				throw new COMException(g_Txterror);
+				throw new COMException(g_txtError);
 			}
 		}
 
@@ -336,8 +336,8 @@ namespace KFdRpcapBD
 				// even if this attempt fails.
 				g_data_in = p_data_in;
 				object[] parData = (object[])p_data_in;
-				int intReturn = com.ProgramLogin(parData, out object[] pDataOUT, out p_txtError);
-				p_data_out = pDataOUT;
+				int intReturn = com.ProgramLogin(parData, out object[] aDataOut, out p_txtError);
+				p_data_out = aDataOut;
 				return intReturn;
 			}
 			catch (FaultException e)
@@ -379,8 +379,8 @@ namespace KFdRpcapBD
 
 			try
 			{
-				int intReturn = com.Generic(parData, out object[] pDataOut);
-				pDataOUT = pDataOut;
+				int intReturn = com.Generic(parData, out object[] aDataOut);
+				pDataOUT = aDataOut;
 				return intReturn;
 			}
 			catch (FaultException e)
@@ -455,9 +455,9 @@ namespace KFdRpcapBD
 		{
 			try
 			{
-				object[] parref = (object[])pArrPrograma;
-				this.com.BuscarPathProgramaArreglo(parref, pStParams, pStTipUsua, pStCodUsua, out object[] pDataout);
-				pDataOUT = pDataout;
+				object[] parData = (object[])pArrPrograma;
+				this.com.BuscarPathProgramaArreglo(parData, pStParams, pStTipUsua, pStCodUsua, out object[] aDataOut);
+				pDataOUT = aDataOut;
 			}
 			catch(FaultException e)
 			{
@@ -560,8 +560,8 @@ namespace KFdRpcapBD
 			try
 			{
 				object[] parData = (object[])pDataIN;
-				int intReturn = this.com.EjecutarSQL(parData, out object[] pDataOut, out pStError);
-				pDataOUT = pDataOut;
+				int intReturn = this.com.EjecutarSQL(parData, out object[] aDataOut, out pStError);
+				pDataOUT = aDataOut;
 				return intReturn;
 			}
 			catch(FaultException e)
@@ -574,16 +574,16 @@ namespace KFdRpcapBD
 				// The input is cast again here because the local from the try block is out of
 				// scope in the catch block.
 				object[] parData = (object[])pDataIN;
-				int intReturn = this.com.EjecutarSQL(parData, out object[] pDataOut, out pStError);
-				pDataOUT = pDataOut;
+				int intReturn = this.com.EjecutarSQL(parData, out object[] aDataOut, out pStError);
+				pDataOUT = aDataOut;
 				return intReturn;
 			}
 			catch (TimeoutException timeout)
 			{
 				this.InicializaServer();
 				object[] parData = (object[])pDataIN;
-				int intReturn = this.com.EjecutarSQL(parData, out object[] pDataOut, out pStError);
-				pDataOUT = pDataOut;
+				int intReturn = this.com.EjecutarSQL(parData, out object[] aDataOut, out pStError);
+				pDataOUT = aDataOut;
 				return intReturn;
 			}
             catch (Exception exception)
