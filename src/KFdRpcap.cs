@@ -89,13 +89,13 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message); 
 			}
-			catch (CommunicationException ex)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
 				return result == null ? DBNull.Value : result;
 			}
-			catch (TimeoutException timeout)
+			catch (TimeoutException)
 			{
 				this.InicializaServer();
 				result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -149,7 +149,7 @@ namespace KFdRpcapBD
 			{
                 throw new COMException(ex.Message); 
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
                 this.InicializaServer();
 				result = com.AS_GetRecords(ProviderName, Count, out RecsOut, 
@@ -157,7 +157,7 @@ namespace KFdRpcapBD
                 Params = "";
 				return result;
 			}
-			catch (TimeoutException timeout)
+			catch (TimeoutException)
 			{
                 this.InicializaServer();
 				result = com.AS_GetRecords(ProviderName, Count, out RecsOut, 
@@ -194,7 +194,7 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message);
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				return com.AS_DataRequest(ProviderName, aData);
@@ -222,7 +222,7 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message);
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				return com.AS_GetProviderNames();
@@ -247,7 +247,7 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message);
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -276,7 +276,7 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message);
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				return com.AS_RowRequest(ProviderName, Row, RequestType, 
@@ -568,7 +568,7 @@ namespace KFdRpcapBD
 			{
 				throw new COMException(e.Message);
 			}
-			catch (CommunicationException x)
+			catch (CommunicationException)
 			{
 				this.InicializaServer();
 				// The input is cast again here because the local from the try block is out of
@@ -578,7 +578,7 @@ namespace KFdRpcapBD
 				pDataOUT = aDataOut;
 				return intReturn;
 			}
-			catch (TimeoutException timeout)
+			catch (TimeoutException)
 			{
 				this.InicializaServer();
 				object[] parData = (object[])pDataIN;
