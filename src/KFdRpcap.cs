@@ -126,7 +126,7 @@ namespace KFdRpcapBD
 			// The WCF contract takes object[], so a single value is wrapped in a one-element
 			// array. For example, DBNull becomes { "" }.
 			object[] aParam;
-			if (Params is object[] && !(Params is DBNull))
+			if (Params is object[])
 				aParam = (object[])Params;
 			else
 			{
@@ -407,7 +407,7 @@ namespace KFdRpcapBD
 		{
 			try
 			{
-				return (this.com.BuscarFechaServidor());
+				return this.com.BuscarFechaServidor();
 			}
 			catch(FaultException e)
 			{
@@ -482,8 +482,7 @@ namespace KFdRpcapBD
 			try
 			{
 				object[] parData = (object[])pDataIN;
-				int intResult = this.com.GenerarRMT(parData);
-				return intResult;
+				return this.com.GenerarRMT(parData);
 			}
 			catch(FaultException e)
 			{
@@ -537,7 +536,7 @@ namespace KFdRpcapBD
 		{
 			if (com != null)
 			{
-                if (((IClientChannel)this.com).State == System.ServiceModel.CommunicationState.Faulted)
+                if (((IClientChannel)this.com).State == CommunicationState.Faulted)
                 {
                     ((IClientChannel)this.com).Abort();
                 }
@@ -549,7 +548,7 @@ namespace KFdRpcapBD
 		}
 
 		/// <summary>
-		/// No code shown here subscribes this handler, and its body is empty.
+		/// Nothing subscribes this handler, and its body is empty.
 		/// </summary>
 		private void OnChannelFaulted(object sender, EventArgs e)
 		{
